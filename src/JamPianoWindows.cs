@@ -266,9 +266,9 @@ namespace JamPiano.Windows
                 // the ring wraps, and any shortfall is left as silence.
                 int lessonTake=Math.Min(queued,count);
                 int region1=Math.Min(lessonTake,lesson.Length-read);
-                Array.Copy(lesson,read,buffer,offset,region1);
-                Array.Copy(lesson,0,buffer,offset+region1,lessonTake-region1);
-                Array.Clear(buffer,offset+lessonTake,count-lessonTake);
+                lesson.AsSpan(read,region1).CopyTo(buffer.AsSpan(offset));
+                lesson.AsSpan(0,lessonTake-region1).CopyTo(buffer.AsSpan(offset+region1));
+                buffer.AsSpan(offset+lessonTake,count-lessonTake).Clear();
                 read=(read+lessonTake)%lesson.Length;queued-=lessonTake;
                 foreach(var voice in voices)
                 {
