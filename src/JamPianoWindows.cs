@@ -417,10 +417,11 @@ namespace JamPiano.Windows
             using var stop=CancellationTokenSource.CreateLinkedTokenSource(cancel,lifetime.Token);
             var stream=client.GetStream();
             var writer=Write(stream,stop.Token);var reader=Read(stream,stop.Token);
-            // Whichever side ends first cancels the other. Awaiting both then rethrows the error
-            // so Connect reconnects, and the socket is closed in every case.
-            await Task.WhenAny(writer,reader).ConfigureAwait(false);stop.Cancel();
-            try{await Task.WhenAll(writer,reader).ConfigureAwait(false);}finally{client.Close();}
+            // Whichever side ends first cancels the other, and closing the socket ends a read that
+            // .NET Framework does not cancel. Awaiting both then rethrows the error so Connect
+            // reconnects.
+            await Task.WhenAny(writer,reader).ConfigureAwait(false);stop.Cancel();client.Close();
+            await Task.WhenAll(writer,reader).ConfigureAwait(false);
         }
 
         async Task Write(NetworkStream stream,CancellationToken stop)

@@ -31,5 +31,16 @@ namespace JamPiano.Windows.Tests
             using(link)using(headset)Assert.Equal(44100,link.Mix.WaveFormat.SampleRate);
             await Assert.ThrowsAsync<PairingException>(()=>Pair("!\n"));
         }
+
+        static async Task Ends(Task pump){Assert.Same(pump,await Task.WhenAny(pump,Task.Delay(5000)));Assert.True(pump.IsFaulted||pump.IsCanceled);}
+
+        [Fact]
+        public async Task PumpEndsWhenTheHeadsetClosesOrTheSessionIsInterrupted()
+        {
+            var (link,headset)=await Pair("JAM2 48000\n");
+            using(link){var pump=link.Pump(CancellationToken.None);headset.Close();await Ends(pump);}
+            (link,headset)=await Pair("JAM2 48000\n");
+            using(link)using(headset){var pump=link.Pump(CancellationToken.None);link.Interrupt();await Ends(pump);}
+        }
     }
 }
