@@ -15,14 +15,41 @@ namespace JamPiano.Windows.Tests
         static bool Sounds(PianoMix mix)=>Play(mix,4800).Any(s=>s!=0);
 
         [Fact]
-        public void LessonAndStruckNoteReachTheOutput()
+        public void OverfullLessonRingDropsTheOldestSamples()
         {
-            var mix=new PianoMix(48000);byte[] packet=new byte[2048];
-            for(int i=0;i<1024;i++)BitConverter.GetBytes((short)(i*31-16000)).CopyTo(packet,i*2);
-            mix.PushLesson(packet);
-            Assert.Equal(Enumerable.Range(0,1024).Select(i=>(i*31-16000)/32768f),Play(mix,512));
+            // Nine packets of 1024 samples, packet k holding k, overfill the 8192-sample ring by one packet.
+            var mix=new PianoMix(48000);
+            for(short k=1;k<=9;k++)mix.PushLesson([..Enumerable.Range(0,1024).SelectMany(_=>BitConverter.GetBytes(k))]);
+            Assert.Equal(Enumerable.Range(2,8).SelectMany(k=>Enumerable.Repeat(k/32768f,1024)),Play(mix,4096));
             Assert.False(Sounds(mix));
+        }
+
+        [Fact]
+        public void ReleasedNoteFadesUnlessThePedalIsDown()
+        {
+            var mix=new PianoMix(48000);
             mix.Note(0,60,100);Assert.True(Sounds(mix));
+            mix.Note(0,60,0);Play(mix,24000);Assert.False(Sounds(mix));
+            mix.Sustain(0,true);mix.Note(0,62,100);mix.Note(0,62,0);Play(mix,24000);Assert.True(Sounds(mix));
+        }
+
+        [Fact]
+        public void AllNotesOffSilencesOnlyItsChannel()
+        {
+            var mix=new PianoMix(48000);
+            mix.Note(0,60,100);mix.Note(1,64,100);
+            mix.ResetChannel(0);Assert.True(Sounds(mix));
+            mix.ResetChannel(1);Assert.False(Sounds(mix));
+        }
+
+        [Fact]
+        public void NewNoteTakesTheOldestVoiceWhenAllAreBusy()
+        {
+            // The oldest of 48 voices is the only one on channel 1; once the 49th note takes it, resetting
+            // channel 0 leaves nothing sounding.
+            var mix=new PianoMix(48000);
+            mix.Note(1,60,100);for(int note=0;note<48;note++)mix.Note(0,note,100);
+            mix.ResetChannel(0);Assert.False(Sounds(mix));
         }
     }
 }
