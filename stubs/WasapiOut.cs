@@ -30,6 +30,8 @@ namespace NAudio.Wave
 {
     using NAudio.CoreAudioApi;
 
+    // A file has no share mode or event sync to choose.
+#pragma warning disable CS9113
     public class WasapiOut(MMDevice device,AudioClientShareMode shareMode,bool useEventSync,int latency):IDisposable
     {
         IWaveProvider? source;

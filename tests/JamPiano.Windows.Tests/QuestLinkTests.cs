@@ -9,7 +9,7 @@ namespace JamPiano.Windows.Tests
     public class QuestLinkTests
     {
         // Pairs a QuestLink with a headset played by the test: it checks the hello line and answers with reply.
-        internal static async Task<(QuestLink link,TcpClient headset)> Pair(string reply)
+        static async Task<(QuestLink link,TcpClient headset)> Pair(string reply)
         {
             var listener=new TcpListener(IPAddress.Loopback,0);listener.Start();
             try
@@ -25,7 +25,7 @@ namespace JamPiano.Windows.Tests
         }
 
         [Fact]
-        public async Task PairingTakesTheRateAndRefusesAWrongCode()
+        public async Task PairingTakesTheRateAndRefusesAWrongCodeOrRate()
         {
             var (link,headset)=await Pair("JAM2 44100\n");
             using(link)using(headset)Assert.Equal(44100,link.Mix.WaveFormat.SampleRate);
