@@ -43,7 +43,8 @@ namespace NAudio.Midi
                         MessageReceived?.Invoke(this,new(message[0]|message[1]<<8|message[2]<<16));
                 }
             }
-            catch(IOException){}
+            // An entry that is gone or cannot be read goes quiet, as an unplugged device does.
+            catch(Exception){}
         }){IsBackground=true}.Start();
 
         public void Dispose()
