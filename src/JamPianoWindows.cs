@@ -437,7 +437,7 @@ namespace JamPiano.Windows
             {
                 // Lesson audio arrives in fixed 2048-byte frames of 1024 16-bit samples. A closed
                 // socket ends this loop with an exception.
-                await stream.ReadExactlyAsync((Memory<byte>)packet,stop).ConfigureAwait(false);
+                await stream.ReadExactlyAsync(packet,stop).ConfigureAwait(false);
                 Mix.PushLesson(packet);
             }
         }
