@@ -242,10 +242,10 @@ namespace JamPiano.Windows
                 // failing that the voice started longest ago is taken.
                 voice??=Array.Find(voices,v=>v.Gain==0)??voices.MinBy(v=>v.Age)!;
                 // note%12 sets the pitch against the octave sample, whose root is key 5 of that
-                // octave. The 24000 factor converts from the sample's rate to the output rate. At
+                // octave. PianoStringSample.Rate converts the sample's rate to the output rate. At
                 // 48000 Hz, note 60 gives 24000·2^(-5/12)/48000 ≈ 0.37 source samples per output
                 // frame.
-                voice.Key=key;voice.Position=0;voice.Step=24000*Math.Pow(2,(note%12-5)/12d)/WaveFormat.SampleRate;
+                voice.Key=key;voice.Position=0;voice.Step=PianoStringSample.Rate*Math.Pow(2,(note%12-5)/12d)/WaveFormat.SampleRate;
                 voice.Gain=0.46f*MathF.Pow(velocity/127f,.8f);voice.Held=true;voice.Age=++age;
             }
         }
