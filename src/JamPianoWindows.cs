@@ -312,7 +312,7 @@ static class PianoStringSample
             double angularFrequency=2*Math.PI*fundamental*harmonic*Math.Sqrt(1+.00006*harmonic*harmonic)/Rate;
             // Partials at or above this angular frequency are skipped. The frequency rises with
             // the harmonic number, so every later partial would be skipped too.
-            if(angularFrequency>2.1362830044410597)break;
+            if(angularFrequency>.68*Math.PI)break;
             // Uses the recurrence sin((n+1)w)=2cos(w)·sin(nw)−sin((n−1)w). previous holds sin(i·w)
             // at step i, so no Math.Sin call is needed per sample.
             double previous=0,current=Math.Sin(angularFrequency),twoCos=2*Math.Cos(angularFrequency);
