@@ -265,9 +265,9 @@ namespace JamPiano.Windows
                 // must already be interleaved stereo at the handshake rate. The copy splits where
                 // the ring wraps, and any shortfall is left as silence.
                 int lessonTake=Math.Min(queued,count);
-                int region1=Math.Min(lessonTake,lesson.Length-read);
-                lesson.AsSpan(read,region1).CopyTo(buffer.AsSpan(offset));
-                lesson.AsSpan(0,lessonTake-region1).CopyTo(buffer.AsSpan(offset+region1));
+                int beforeWrap=Math.Min(lessonTake,lesson.Length-read);
+                lesson.AsSpan(read,beforeWrap).CopyTo(buffer.AsSpan(offset));
+                lesson.AsSpan(0,lessonTake-beforeWrap).CopyTo(buffer.AsSpan(offset+beforeWrap));
                 buffer.AsSpan(offset+lessonTake,count-lessonTake).Clear();
                 read=(read+lessonTake)%lesson.Length;queued-=lessonTake;
                 foreach(var voice in voices)
