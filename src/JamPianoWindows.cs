@@ -100,8 +100,8 @@ namespace JamPiano.Windows
         {
             // The field is cleared before disposing so late callbacks from this device fail the
             // sender check.
-            var input=keyboard;keyboard=null;if(input is null)return;
-            active?.KeyboardChanged(false);input.MessageReceived-=OnMidi;input.Dispose();
+            var closing=keyboard;keyboard=null;if(closing is null)return;
+            active?.KeyboardChanged(false);closing.MessageReceived-=OnMidi;closing.Dispose();
         }
 
         void OpenKeyboard()
